@@ -30,12 +30,7 @@ using Microsoft.IdentityModel.JsonWebTokens;
 using Newtonsoft.Json;
 using Rollbar;
 using Serilog;
-using VelraTix.AIService.ApiModels;
-using VelraTix.ConsultationManager.Interface.Services;
-using VelraTix.SharedPlatformLibrary.Chat.Interface;
-using VelraTix.SharedPlatformLibrary.Chat.Services;
 using VelraTix.SharedPlatformLibrary.Transcription.ViewModels;
-using SharedPlatformLibraryConfigItem = VelraTix.SharedPlatformLibrary.Configuration.Item;
 using VelraTix.Core;
 using VelraTix.Core.Models;
 using VelraTix.Core.Models.JoyAPI;
@@ -98,7 +93,7 @@ public partial class MainWindow : Window, IMainWindow
                 if (string.IsNullOrEmpty(_apiService.CurrentUser.Email))
                 {
                     var token = new JsonWebToken(value);
-                    _apiService.CurrentUser.Email = token.GetClaim("email").ToString();
+                    _apiService.CurrentUser.Email = token.GetClaim("email").Value;
                 }
             }
             // Assigned after the side effects, so the sign-in loop in Authenticate only sees a
@@ -275,6 +270,12 @@ public partial class MainWindow : Window, IMainWindow
                 break;
         }
         return IntPtr.Zero;
+    }
+
+    protected override void OnSourceInitialized(EventArgs e)
+    {
+        base.OnSourceInitialized(e);
+        System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle)?.AddHook(WndProc);
     }
 
     #region Setup tray Icon
@@ -1103,7 +1104,7 @@ async Task LoadSavedServices()
     _isLoading = true;
 
     ShowLoadingAnimation();
-    
+    await _joy.LoadSavedServices();
     HideLoadingAnimation();
     _isLoading = false;
 }

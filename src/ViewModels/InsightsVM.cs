@@ -2,14 +2,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Text.Json.Serialization;
 using System.Windows.Input;
-using VelraTix.Core.Consultation;
 using NorleRex.Models;
 using VelraTix.Core.Models;
 using VelraTix.SharedLibrary;
-using VelraTix.SharedLibrary.Controllers;
 using VelraTix.Core.Enums;
 using NorleRex.Services;
-using VelraTix.Data.Session;
 
 namespace NorleRex.ViewModels
 {
@@ -36,7 +33,7 @@ namespace NorleRex.ViewModels
         private List<Insight> _currentInsights;
         public List<Insight> CurrentInsights { 
             get { return _currentInsights; }
-            set { _currentInsights = value; } }
+            set { SetProperty(ref _currentInsights, value); } }
 
 
         private Patient _currentPatient;

@@ -1,0 +1,11 @@
+using System.Windows;
+
+namespace NorleRex.Views;
+
+public partial class ServicePreferencesWindow : Window
+{
+    public ServicePreferencesWindow()
+    {
+        InitializeComponent();
+    }
+}
