@@ -1381,6 +1381,7 @@ private void HandleSettingsCommand(object sender, SystemSettingsType e)
         _systemSettingsVm.SystemSettingsAppearanceChanged += ManageWidgetAppearance;
         _systemSettingsVm.SystemSettingsSizeChanged += ManageWidgetSize;
         _systemSettingsVm.SystemSettingsColourChanged += ManageWidgetColour;
+        _systemSettings = _serviceProvider.GetRequiredService<SystemSettings>();
         _systemSettings.Show();
         _systemSettings.Closed += (_, _) => {
             _systemSettingsVm.SystemSettingsAppearanceChanged -= ManageWidgetAppearance;

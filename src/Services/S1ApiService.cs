@@ -25,6 +25,8 @@ public class S1ApiService(ILogger<S1ApiService> logger) : IApiService
     public event EventHandler LoginChanged;
     public event EventHandler<ServiceErrorEventArgs> ServiceError;
 
+    private string _lastError;
+
     /// <summary>
     /// Runs in the background on the caller's context, so the events reach the window's handlers on its own thread.
     /// </summary>
@@ -62,8 +64,8 @@ public class S1ApiService(ILogger<S1ApiService> logger) : IApiService
         {
             CurrentUser = answer.User;
             CurrentOrganization = answer.Organization;
-            // Nobody logged in means no patient open either.
-            if (CurrentUser == null) CurrentPatient = null;
+            // Another login starts with no patient, so that the login is reported first and the patient read again.
+            CurrentPatient = null;
             LoginChanged?.Invoke(this, EventArgs.Empty);
         }
         return true;
@@ -108,9 +110,12 @@ public class S1ApiService(ILogger<S1ApiService> logger) : IApiService
         {
             logger.LogError("SystmOne answered {request} with an error: {error}", request, answer.Error);
             SetState(IsActive, false);
-            ServiceError?.Invoke(this, new ServiceErrorEventArgs("SystmOne error", answer.Error));
+            // A lasting error is reported once, until SystmOne answers without one.
+            if (answer.Error != _lastError) ServiceError?.Invoke(this, new ServiceErrorEventArgs("SystmOne error", answer.Error));
+            _lastError = answer.Error;
             return null;
         }
+        _lastError = null;
         SetState(IsActive, true);
         return answer;
     }

@@ -1,5 +1,6 @@
 extern alias SystmOneClient;
 using Microsoft.Extensions.Logging.Abstractions;
+using NorleRex.Constants;
 using NorleRex.Services;
 using SystmOneClient::SystmOne;
 using Xunit;
@@ -42,6 +43,13 @@ public class S1ApiServiceTests
         Assert.True(await Eventually(() => !service.IsActive));
         Assert.False(service.IsReady);
         Assert.True(stateChanges > changesBefore);
+
+        // Another user, with the patient still open: the login is reported first, without the patient.
+        File.WriteAllText(data, SystmOneData("p2").Replace("\"u1\"", "\"u2\""));
+        using var restarted = new SystmOneStandIn(data);
+        restarted.Start();
+        Assert.True(await Eventually(() => seen.Count == 5));
+        Assert.Equal(["u2/X1/", "u2/X1/p2"], seen[3..]);
     }
 
     [Fact]
@@ -51,10 +59,14 @@ public class S1ApiServiceTests
         standIn.Start();
         var service = new S1ApiService(NullLogger<S1ApiService>.Instance);
         ServiceErrorEventArgs error = null;
-        service.ServiceError += (_, args) => error = args;
+        var errors = 0;
+        service.ServiceError += (_, args) => { error = args; errors++; };
         service.Start();
 
         Assert.True(await Eventually(() => error != null));
+        // A lasting error is reported once, not again on each retry.
+        await Task.Delay(Delays.SystmOneErrorDelay + TimeSpan.FromSeconds(2));
+        Assert.Equal(1, errors);
         Assert.Equal("Smartcard removed", error.message);
         Assert.True(service.IsActive);
         Assert.False(service.IsReady);
