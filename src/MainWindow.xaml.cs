@@ -998,42 +998,47 @@ async Task Authenticate()
     // or network calls are pending returns above instead of starting another sign-in.
     _waitingForAuth = true;
 
-    // A person unknown to the service is first registered from the clinical-system identity,
-    // falling back to the email and password dialog if that fails. A known person is signed in
-    // with a token and only asked for a password if that fails.
-    if (!await CheckPersonExists())
+    try
     {
-        if (!await CreatePersonWithToken(_apiService.CurrentUser.Email))
+        // A person unknown to the service is first registered from the clinical-system identity,
+        // falling back to the email and password dialog if that fails. A known person is signed in
+        // with a token and only asked for a password if that fails.
+        if (!await CheckPersonExists())
         {
-            await RegisterWithDialog();
+            if (!await CreatePersonWithToken(_apiService.CurrentUser.Email))
+            {
+                await RegisterWithDialog();
+            }
+            else
+            {
+                _joy.TrackEvent(new JcuAmplitudeItem("jcu_account_created",
+                    _apiService.ClinicalSystem.ToString()));
+            }
         }
-        else
+        else if (!await SignInWithToken())
         {
-            _joy.TrackEvent(new JcuAmplitudeItem("jcu_account_created",
-                _apiService.ClinicalSystem.ToString()));
+            // Cleared directly, not through the setter, so the loop below starts and the saved file is
+            // left untouched.
+            _authToken = null;
+            var passwordInvalid = false;
+            // Keeps prompting until a sign-in sets AuthToken or the user cancels the dialog. After a
+            // failed attempt, the next dialog is told the password was invalid.
+            while (AuthToken is null)
+            {
+                var ld = new LoginDialog();
+                ld.FirstName = _apiService.CurrentUser.FirstName;
+                ld.PasswordInvalid = passwordInvalid;
+                if (ld.ShowDialog() != true) break;
+                var password = ld.Password;
+                if (!await SignIn(password))
+                    passwordInvalid = true;
+            }
         }
     }
-    else if (!await SignInWithToken())
+    finally
     {
-        // Cleared directly, not through the setter, so the loop below starts and the saved file is
-        // left untouched.
-        _authToken = null;
-        var passwordInvalid = false;
-        // Keeps prompting until a sign-in sets AuthToken or the user cancels the dialog. After a
-        // failed attempt, the next dialog is told the password was invalid.
-        while (AuthToken is null)
-        {
-            var ld = new LoginDialog();
-            ld.FirstName = _apiService.CurrentUser.FirstName;
-            ld.PasswordInvalid = passwordInvalid;
-            if (ld.ShowDialog() != true) break;
-            var password = ld.Password;
-            if (!await SignIn(password))
-                passwordInvalid = true;
-        }
+        _waitingForAuth = false;
     }
-
-    _waitingForAuth = false;
 }
 
 public async void ShowLoadingAnimation()
@@ -1118,7 +1123,7 @@ async Task<bool> LoadAuthToken()
     var fullpath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorleRex"), path);
     if (File.Exists(fullpath))
     {
-        var stream = new FileStream(fullpath, FileMode.Open);
+        using var stream = new FileStream(fullpath, FileMode.Open);
         // Read with CurrentUser scope, the same scope SaveAuthToken passes, so the file cannot be
         // decrypted under another Windows account.
         var data = DecryptDataFromStream(DataProtectionScope.CurrentUser, stream);
@@ -1375,8 +1380,12 @@ private void ButtonSetting_OnClick(object sender, RoutedEventArgs e)
 private void HandleSettingsCommand(object sender, SystemSettingsType e)
 {
     // Choosing the older settings screen opens it with the same live updates, then closes the
-    // newer settings window.
-    if (e== SystemSettingsType.Settings)
+    // newer settings window. One that is still open is brought forward instead.
+    if (e== SystemSettingsType.Settings && _systemSettings is not null && _systemSettings.IsVisible)
+    {
+        _systemSettings.Activate();
+    }
+    else if (e== SystemSettingsType.Settings)
     {
         _systemSettingsVm.SystemSettingsAppearanceChanged += ManageWidgetAppearance;
         _systemSettingsVm.SystemSettingsSizeChanged += ManageWidgetSize;

@@ -80,15 +80,15 @@ namespace NorleRex.ViewModels
             _insightsData = null;
             _currentInsights = null;
             _currentPatient = _apiService.CurrentPatient;
-            // With no open patient, no fetch runs and whatever the service last held is read back
-            // below.
+            // With no open patient, no fetch runs and no insights are read back below, so the
+            // last patient's insights are not shown.
             if (_currentPatient != default(Patient))
             {
                 await _joy.GetInsights(_currentPatient);
             }
             IsLoading = false;
-            InsightsData = _joy.CurrentInsights;
-            CurrentInsights = _joy.CurrentInsights?.Insights;
+            InsightsData = _currentPatient != default(Patient) ? _joy.CurrentInsights : null;
+            CurrentInsights = InsightsData?.Insights;
             OnPropertyChanged(nameof(ShowErrorLoadingInsightsText));
             OnPropertyChanged(nameof(ShowNoInsightsText));
             OnPropertyChanged(nameof(ShowInsights));

@@ -43,7 +43,8 @@ public class ViewModelTests
     [InlineData("p1", false, nameof(InsightsVM.ShowErrorLoadingInsightsText))]
     public async Task TheInsightsPageShowsWhatTheBackendHasForTheOpenPatient(string patientId, bool backendUp, string shown)
     {
-        using var systmOne = new SystmOneStandIn(WriteJson(SystmOneData(patientId)));
+        var systmOneFile = WriteJson(SystmOneData(patientId));
+        using var systmOne = new SystmOneStandIn(systmOneFile);
         systmOne.Start();
         var (backend, joy) = StartBackend();
         using var _ = backend;
@@ -70,6 +71,12 @@ public class ViewModelTests
         Assert.True(await Eventually(() => loaded && !page.IsLoading && states[shown]()));
         Assert.Equal([shown], states.Where(s => s.Value()).Select(s => s.Key));
         Assert.Equal(patientId == "p1" && backendUp ? 1 : 0, page.CurrentInsights?.Count ?? 0);
+
+        // Details opened after the patient is closed show none of the last patient's insights.
+        File.WriteAllText(systmOneFile, SystmOneData(null));
+        Assert.True(await Eventually(() => api.CurrentPatient == null));
+        var closed = Assert.IsType<InsightsVM>(provider.GetRequiredService<DetailsWindowVM>().CurrentPage);
+        Assert.True(await Eventually(() => closed.ShowErrorLoadingInsightsText && closed.CurrentInsights == null));
     }
 
     [Fact]
