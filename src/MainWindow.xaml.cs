@@ -580,7 +580,7 @@ public partial class MainWindow : Window, IMainWindow
         _notification.Owner = this;
         _notification.Left = Left + Width - _notification.Width;
         _notification.Show();
-        _notification.Top = Top - _notification.Height - 0;
+        _notification.Top = Top - _notification.Height - VerticalOffset;
         _notification.DialogueClosed += _notification_DialogueClosed;
         _notification.MainOpened += _notification_Clicked;
     }
@@ -778,7 +778,7 @@ public partial class MainWindow : Window, IMainWindow
             };
             // Placed directly above the widget with right edges aligned. With the widget at Left
             // 1800 and Width 72, a 400 px wide window gets Left 1472.
-            _sp.Top = Top - _sp.Height - 0;
+            _sp.Top = Top - _sp.Height - VerticalOffset;
             _sp.Left = Left + Width - _sp.Width;
             _sp.Show();
             ShowTransitionAnimation();
@@ -842,7 +842,7 @@ public void ShowDetailsWindow(Type? viewModelType = null, Listing listing = null
             _joy.TrackEvent(new JcuAmplitudeItem("jcu_details_window_loaded",
                 _apiService.ClinicalSystem.ToString()));
         };
-        dw.Top = Top - dw.Height - 0;
+        dw.Top = Top - dw.Height - VerticalOffset;
         dw.Left = Left + Width - dw.Width;
 
         windowService.AddWindow(dw);
@@ -911,19 +911,19 @@ private void MainWindow_OnLocationChanged(object sender, EventArgs e)
 {
     if (dw is not null)
     {
-        dw.Top = Top - dw.Height - 0;
+        dw.Top = Top - dw.Height - VerticalOffset;
         dw.Left = Left + Width - dw.Width;
     }
 
     if (_sp is not null)
     {
-        _sp.Top = Top - _sp.Height - 0;
+        _sp.Top = Top - _sp.Height - VerticalOffset;
         _sp.Left = Left + Width - _sp.Width;
     }
 
     if (_specificNudge is not null)
     {
-        _specificNudge.Top = Top - _specificNudge.Height - 0;
+        _specificNudge.Top = Top - _specificNudge.Height - VerticalOffset;
         _specificNudge.Left = Left + Width - _specificNudge.Width;
     }
 }
