@@ -1119,8 +1119,7 @@ async Task<bool> LoadAuthToken()
     // Cleared first so that, when no file exists, no token from an earlier user or organisation
     // remains.
     _authToken = null;
-    var path = AuthTokenPath;
-    var fullpath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorleRex"), path);
+    var fullpath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorleRex"), AuthTokenPath);
     if (File.Exists(fullpath))
     {
         using var stream = new FileStream(fullpath, FileMode.Open);
@@ -1144,15 +1143,13 @@ public void DeleteAuthToken()
     _logger.LogError(_apiService.CurrentUser?.Identifier);
     // The file name is built from the user identifier, so without one there is nothing to delete.
     if (string.IsNullOrEmpty(_apiService.CurrentUser?.Identifier)) return;
-    var path = AuthTokenPath;
-    var fullpath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorleRex"), path);
+    var fullpath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorleRex"), AuthTokenPath);
     if (File.Exists(fullpath)) File.Delete(fullpath);
 }
 
 public void ShowSessionExpiredDialog()
 {
-    var manyInstances = new SessionExpiredDialog();
-    manyInstances.ShowDialog();
+    new SessionExpiredDialog().ShowDialog();
 }
 
 public void ShowMultipleInstancesDialog()
@@ -1173,12 +1170,11 @@ void SaveAuthToken(string token)
     if (string.IsNullOrEmpty(token) || string.IsNullOrEmpty(_apiService.CurrentUser?.Identifier))
         return;
     var data = Encoding.UTF8.GetBytes(token);
-    var path = AuthTokenPath;
     // OpenOrCreate does not truncate, so a shorter token overwrites only the front of a longer
     // file; DecryptDataFromStream reads only as many bytes as the leading length says. The
     // NorleRex folder under local application data must already exist, since FileStream
     // does not create directories.
-    var stream = new FileStream(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorleRex"), path), FileMode.OpenOrCreate);
+    var stream = new FileStream(Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorleRex"), AuthTokenPath), FileMode.OpenOrCreate);
     EncryptionHelper.EncryptDataToStream(data, DataProtectionScope.CurrentUser, stream);
     stream.Close();
 }
@@ -1191,8 +1187,7 @@ async Task<bool> CreateOrganisation()
     {
         _logger.LogError(
             "No code for organization when registering. organisation data: {org} user data: {user}", _apiService.CurrentOrganization, _apiService.CurrentUser?.Identifier);
-        var provider = RollbarProvider.Instance;
-        provider.Error($"No code for organization when registering. organisation data: {_apiService.CurrentOrganization} user data: {_apiService.CurrentUser?.Identifier}");
+        RollbarProvider.Instance.Error($"No code for organization when registering. organisation data: {_apiService.CurrentOrganization} user data: {_apiService.CurrentUser?.Identifier}");
     }
     var joyId = await _joy.RegisterOrganization(_apiService.CurrentOrganization.Name, _apiService.CurrentOrganization.Code);
     // Stored even when null; a null id makes the caller stop before any person call.
@@ -1603,7 +1598,7 @@ private void ManageWidgetAppearance()
 {
     if (IsReady && IsVisible is false)
     {
-        WindowState = WindowState.Normal;;
+        WindowState = WindowState.Normal;
         ShowMainWindow();
     }
     else if (IsVisible && !IsReady)
@@ -1622,8 +1617,7 @@ private void ManageWidgetColour()
             _forwardStoryboard.Remove();
             _reverseStoryboard.Remove();
         }
-        ResourceDictionary widgetColours = new ResourceDictionary();
-        widgetColours =
+        var widgetColours =
             (ResourceDictionary)Application.LoadComponent(
                 new Uri("/Resources/SystemSettingsColour.xaml", UriKind.Relative));
         // The colour file holds one nested dictionary per colour, keyed by the enum name.
