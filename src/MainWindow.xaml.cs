@@ -38,8 +38,6 @@ using VelraTix.Core.Providers;
 
 namespace NorleRex;
 
-using VelraTixCoreSnomedCode = VelraTix.Core.Models.SnomedCode;
-
 /// <summary>
 ///     Interaction logic for MainWindow.xaml
 /// </summary>
@@ -1258,7 +1256,7 @@ private void ShowMessageDialogue(string title, string message)
 /// Windows, so the bytes 00 01 00 00 give a length of 256. The scope must match the one used when
 /// the data was written. Unprotect throws a CryptographicException for data it cannot decrypt.
 /// </summary>
-public static byte[] DecryptDataFromStream(DataProtectionScope Scope, Stream s)
+public static byte[] DecryptDataFromStream(DataProtectionScope scope, Stream s)
 {
     // Make sure we were passed a valid stream.
     if (s == null)
@@ -1293,7 +1291,7 @@ public static byte[] DecryptDataFromStream(DataProtectionScope Scope, Stream s)
         s.Read(inBuffer, 0, length);
 
         // Decrypt the data.
-        outBuffer = ProtectedData.Unprotect(inBuffer, null, Scope);
+        outBuffer = ProtectedData.Unprotect(inBuffer, null, scope);
     }
     else
     {
@@ -1313,10 +1311,10 @@ bool _waitingForAuth;
 private void ButtonSetting_OnClick(object sender, RoutedEventArgs e)
 {
     // A missing key reads as false.
-    var EnableRecording = ConfigurationManager.AppSettings["FeatureFlags:EnableRecording"] != null && Convert.ToBoolean(ConfigurationManager.AppSettings["FeatureFlags:EnableRecording"]!);
+    var enableRecording = ConfigurationManager.AppSettings["FeatureFlags:EnableRecording"] != null && Convert.ToBoolean(ConfigurationManager.AppSettings["FeatureFlags:EnableRecording"]!);
     try
     {
-        if (EnableRecording)
+        if (enableRecording)
         {
             if (windowService.WindowIsOpen<SystemSettingsWindow>())
             {
@@ -1676,9 +1674,9 @@ public void CloseMicrophoneTransitionAnimation()
 {
 }
 
-List<VelraTixCoreSnomedCode> IMainWindow.GetSnomedCodes(string listingId)
+List<SnomedCode> IMainWindow.GetSnomedCodes(string listingId)
 {
-    return new List<VelraTixCoreSnomedCode>();
+    return new List<SnomedCode>();
 }
 
 public VelraTix.SharedLibrary.ClinicalSystem ClinicalSystem => _apiService.ClinicalSystem;
