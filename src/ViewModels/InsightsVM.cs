@@ -82,12 +82,12 @@ namespace NorleRex.ViewModels
             _currentPatient = _apiService.CurrentPatient;
             // With no open patient, no fetch runs and no insights are read back below, so the
             // last patient's insights are not shown.
-            if (_currentPatient != default(Patient))
+            if (_currentPatient != null)
             {
                 await _joy.GetInsights(_currentPatient);
             }
             IsLoading = false;
-            InsightsData = _currentPatient != default(Patient) ? _joy.CurrentInsights : null;
+            InsightsData = _currentPatient != null ? _joy.CurrentInsights : null;
             CurrentInsights = InsightsData?.Insights;
             OnPropertyChanged(nameof(ShowErrorLoadingInsightsText));
             OnPropertyChanged(nameof(ShowNoInsightsText));
